@@ -286,3 +286,12 @@ public interface IPolicyRegistry {
   void Set(string path, string name, string value);
   void Remove(string path, string name);
 }
+/// <summary>
+/// Integer values under the machine hive, each addressed by key path and value name; Read gives
+/// null for a missing value.
+/// </summary>
+public interface IDwordRegistry {
+  int? Read(string path, string name);
+  void Set(string path, string name, int value);
+  void Remove(string path, string name);
+}

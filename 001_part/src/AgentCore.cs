@@ -135,7 +135,7 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
   public string[] Users() {
     // Keeps only SID-shaped subkeys with the 5-21 or 12-1 prefix. Suffixed hives ending in
     // "_Classes" and SIDs such as "S-1-5-18" are excluded.
-    using (var users = Open("HKU")) return users.GetSubKeyNames().Where(sid => Regex.IsMatch(sid, "^S-1-(5-21|12-1)-[0-9-]+$")).ToArray();
+    using (var users = Open("HKU")) return users.GetSubKeyNames().Where(sid => Regex.IsMatch(sid, "^S-1-(5-21|12-1)-[0-9-]+$", RegexOptions.IgnoreCase)).ToArray();
   }
   public AppearanceValue Read(string rootName, string path, string name) {
     using (var root = Open(rootName)) {

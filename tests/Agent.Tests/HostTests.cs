@@ -103,7 +103,7 @@ public class HostTests
             var silent = Serve("DalbeliaCurrentActivity", 0);
             Assert.Equal(Error, Send(host, "{\"type\":\"current-site\",\"domain\":\"\",\"process\":\"chrome.exe\"}"));
             Assert.Equal(Error, Send(host, "{\"type\":\"policy\"}"));
-            host.StandardInput.Close(); host.WaitForExit();
+            host.Kill();
             await silent;
         }
     }

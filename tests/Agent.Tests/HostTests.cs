@@ -52,7 +52,7 @@ public class HostTests
     public void PolicyReturnsTheFileAsItIsAndAMissingFileGivesTheError()
     {
         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser"), file = Path.Combine(folder, "policy.json");
-        Assert.False(File.Exists(file));
+        string saved = File.Exists(file) ? File.ReadAllText(file) : null;
         Directory.CreateDirectory(folder);
         File.WriteAllText(file, "{\"blockedDomains\": [\"bad.example.com\"]}");
         using (var host = Start())
@@ -62,7 +62,7 @@ public class HostTests
                 File.Delete(file);
                 Assert.Equal(Error, Send(host, "{\"type\":\"policy\"}"));
             }
-            finally { host.StandardInput.Close(); host.WaitForExit(); Directory.Delete(folder, true); }
+            finally { host.StandardInput.Close(); host.WaitForExit(); if (saved != null) File.WriteAllText(file, saved); else Directory.Delete(folder, true); }
     }
 
     [Fact]

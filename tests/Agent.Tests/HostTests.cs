@@ -20,15 +20,21 @@ public class HostTests
 
     static string Send(Process host, string json)
     {
-        byte[] body = Encoding.UTF8.GetBytes(json), length = new byte[4];
+        byte[] body = Encoding.UTF8.GetBytes(json);
         host.StandardInput.BaseStream.Write(BitConverter.GetBytes(body.Length), 0, 4);
         host.StandardInput.BaseStream.Write(body, 0, body.Length);
         host.StandardInput.BaseStream.Flush();
-        Stream output = host.StandardOutput.BaseStream;
-        Assert.Equal(4, output.Read(length, 0, 4));
-        var reply = new byte[BitConverter.ToInt32(length, 0)];
-        for (int read = 0; read < reply.Length;) read += output.Read(reply, read, reply.Length - read);
-        return Encoding.UTF8.GetString(reply);
+        return Receive(host.StandardOutput.BaseStream);
+    }
+
+    /// <summary>Reads one message framed as the host frames it: a 4-byte length, then UTF-8 JSON.</summary>
+    static string Receive(Stream stream)
+    {
+        var length = new byte[4];
+        Assert.Equal(4, stream.Read(length, 0, 4));
+        var body = new byte[BitConverter.ToInt32(length, 0)];
+        for (int read = 0; read < body.Length;) read += stream.Read(body, read, body.Length - read);
+        return Encoding.UTF8.GetString(body);
     }
 
     /// <summary>Serves one connection on the pipe, answers the given byte and returns the message received.</summary>
@@ -39,13 +45,19 @@ public class HostTests
             using (var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1))
             {
                 pipe.WaitForConnection();
-                var length = new byte[4]; pipe.Read(length, 0, 4);
-                var body = new byte[BitConverter.ToInt32(length, 0)];
-                for (int read = 0; read < body.Length;) read += pipe.Read(body, read, body.Length - read);
-                if (answer != 0) pipe.WriteByte(answer); else pipe.Read(length, 0, 1);
-                return Encoding.UTF8.GetString(body);
+                string message = Receive(pipe);
+                if (answer != 0) pipe.WriteByte(answer); else pipe.ReadByte();
+                return message;
             }
         }, TaskCreationOptions.LongRunning);
+    }
+
+    /// <summary>Sends a request that the service accepts and returns what the service received on the pipe.</summary>
+    static async Task<string> Forward(Process host, string pipe, string request)
+    {
+        var received = Serve(pipe, 1);
+        Assert.Equal(Accepted, Send(host, request));
+        return await received;
     }
 
     [Fact]
@@ -70,18 +82,10 @@ public class HostTests
     {
         using (var host = Start())
         {
-            var hello = Serve("DalbeliaCurrentActivity", 1);
-            Assert.Equal(Accepted, Send(host, "{\"type\":\"hello\",\"version\":\"1.0.0\",\"process\":\"chrome.exe\"}"));
-            Assert.Equal("{\"type\":\"extension\",\"process\":\"chrome.exe\",\"version\":\"1.0.0\"}", await hello);
-            var site = Serve("DalbeliaCurrentActivity", 1);
-            Assert.Equal(Accepted, Send(host, "{\"type\":\"current-site\",\"domain\":\"example.com\",\"process\":\"msedge.exe\"}"));
-            Assert.Equal("{\"type\":\"browser\",\"process\":\"msedge.exe\",\"domain\":\"example.com\"}", await site);
-            var block = Serve("DalbeliaBrowserEvents", 1);
-            Assert.Equal(Accepted, Send(host, "{\"type\":\"site-block\",\"domain\":\"bad.example.com\",\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"kind\":\"tab\",\"from\":\"Not Valid\"}"));
-            Assert.Equal("{\"domain\":\"bad.example.com\",\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"kind\":\"extension\",\"from\":\"\"}", await block);
-            var visit = Serve("DalbeliaBrowserEvents", 1);
-            Assert.Equal(Accepted, Send(host, "{\"type\":\"visit\",\"domain\":\"example.org\",\"id\":\"7c9e6679-7425-40de-944b-e07fc1f90ae7\",\"from\":\"example.com\"}"));
-            Assert.Equal("{\"domain\":\"example.org\",\"id\":\"7c9e6679-7425-40de-944b-e07fc1f90ae7\",\"kind\":\"visit\",\"from\":\"example.com\"}", await visit);
+            Assert.Equal("{\"type\":\"extension\",\"process\":\"chrome.exe\",\"version\":\"1.0.0\"}", await Forward(host, "DalbeliaCurrentActivity", "{\"type\":\"hello\",\"version\":\"1.0.0\",\"process\":\"chrome.exe\"}"));
+            Assert.Equal("{\"type\":\"browser\",\"process\":\"msedge.exe\",\"domain\":\"example.com\"}", await Forward(host, "DalbeliaCurrentActivity", "{\"type\":\"current-site\",\"domain\":\"example.com\",\"process\":\"msedge.exe\"}"));
+            Assert.Equal("{\"domain\":\"bad.example.com\",\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"kind\":\"extension\",\"from\":\"\"}", await Forward(host, "DalbeliaBrowserEvents", "{\"type\":\"site-block\",\"domain\":\"bad.example.com\",\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"kind\":\"tab\",\"from\":\"Not Valid\"}"));
+            Assert.Equal("{\"domain\":\"example.org\",\"id\":\"7c9e6679-7425-40de-944b-e07fc1f90ae7\",\"kind\":\"visit\",\"from\":\"example.com\"}", await Forward(host, "DalbeliaBrowserEvents", "{\"type\":\"visit\",\"domain\":\"example.org\",\"id\":\"7c9e6679-7425-40de-944b-e07fc1f90ae7\",\"from\":\"example.com\"}"));
             host.StandardInput.Close(); host.WaitForExit();
         }
     }

@@ -13,9 +13,9 @@ host = sys.argv[2] if len(sys.argv) > 2 else os.path.join(root, "002_part/bin/De
 lines = open(sys.argv[1], encoding="utf-8") if len(sys.argv) > 1 else sys.stdin
 process = subprocess.Popen(["mono", host], stdin=subprocess.PIPE, stdout=subprocess.PIPE)
 for line in lines:
-    if not line.strip():
-        continue
     body = line.strip().encode("utf-8")
+    if not body:
+        continue
     process.stdin.write(struct.pack("<I", len(body)) + body)
     process.stdin.flush()
     length = process.stdout.read(4)

@@ -8,9 +8,21 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class HostTests
+public class HostTests : IDisposable
 {
     const string Error = "{\"error\":\"policy-unavailable\"}", Accepted = "{\"accepted\":true}";
+    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser"), PolicyFile = Path.Combine(Folder, "policy.json");
+    readonly bool hadFolder = Directory.Exists(Folder);
+    readonly byte[] saved = File.Exists(PolicyFile) ? File.ReadAllBytes(PolicyFile) : null;
+
+    /// <summary>Each test starts with no policy file; one that was already there is put back afterwards.</summary>
+    public HostTests() { if (saved != null) File.Delete(PolicyFile); }
+
+    public void Dispose()
+    {
+        if (saved != null) File.WriteAllBytes(PolicyFile, saved);
+        else if (!hadFolder && Directory.Exists(Folder)) Directory.Delete(Folder, true);
+    }
 
     static Process Start()
     {
@@ -63,18 +75,16 @@ public class HostTests
     [Fact]
     public void PolicyReturnsTheFileAsItIsAndAMissingFileGivesTheError()
     {
-        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser"), file = Path.Combine(folder, "policy.json");
-        string saved = File.Exists(file) ? File.ReadAllText(file) : null;
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(file, "{\"blockedDomains\": [\"bad.example.com\"]}");
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(PolicyFile, "{\"blockedDomains\": [\"bad.example.com\"]}");
         using (var host = Start())
             try
             {
                 Assert.Equal("{\"blockedDomains\": [\"bad.example.com\"]}", Send(host, "{\"type\":\"policy\"}"));
-                File.Delete(file);
+                File.Delete(PolicyFile);
                 Assert.Equal(Error, Send(host, "{\"type\":\"policy\"}"));
             }
-            finally { host.StandardInput.Close(); host.WaitForExit(); if (saved != null) File.WriteAllText(file, saved); else Directory.Delete(folder, true); }
+            finally { host.StandardInput.Close(); host.WaitForExit(); }
     }
 
     [Fact]

@@ -8,21 +8,9 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class HostTests : IDisposable
+public class HostTests
 {
     const string Error = "{\"error\":\"policy-unavailable\"}", Accepted = "{\"accepted\":true}";
-    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser"), PolicyFile = Path.Combine(Folder, "policy.json");
-    readonly bool hadFolder = Directory.Exists(Folder);
-    readonly byte[] saved = File.Exists(PolicyFile) ? File.ReadAllBytes(PolicyFile) : null;
-
-    /// <summary>Each test starts with no policy file; one that was already there is put back afterwards.</summary>
-    public HostTests() { if (saved != null) File.Delete(PolicyFile); }
-
-    public void Dispose()
-    {
-        if (saved != null) File.WriteAllBytes(PolicyFile, saved);
-        else if (!hadFolder && Directory.Exists(Folder)) Directory.Delete(Folder, true);
-    }
 
     static Process Start()
     {
@@ -75,16 +63,18 @@ public class HostTests : IDisposable
     [Fact]
     public void PolicyReturnsTheFileAsItIsAndAMissingFileGivesTheError()
     {
-        Directory.CreateDirectory(Folder);
-        File.WriteAllText(PolicyFile, "{\"blockedDomains\": [\"bad.example.com\"]}");
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser"), file = Path.Combine(folder, "policy.json");
+        string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(file, "{\"blockedDomains\": [\"bad.example.com\"]}");
         using (var host = Start())
             try
             {
                 Assert.Equal("{\"blockedDomains\": [\"bad.example.com\"]}", Send(host, "{\"type\":\"policy\"}"));
-                File.Delete(PolicyFile);
+                File.Delete(file);
                 Assert.Equal(Error, Send(host, "{\"type\":\"policy\"}"));
             }
-            finally { host.StandardInput.Close(); host.WaitForExit(); }
+            finally { host.StandardInput.Close(); host.WaitForExit(); if (saved != null) File.WriteAllText(file, saved); else Directory.Delete(folder, true); }
     }
 
     [Fact]

@@ -10,36 +10,11 @@ public class LibraryTests : IDisposable
 {
     const string TestKey = @"SOFTWARE\AgentTests", Sid = "S-1-5-21-1000-2000-3000-1001";
     const string LockPath = @"SOFTWARE\Policies\Microsoft\Windows\Personalization";
-    readonly Action restorePolicies = SetAside(@"SOFTWARE\Policies");
+    readonly bool hadPolicies = Exists(RegistryHive.LocalMachine, @"SOFTWARE\Policies");
     readonly List<string> folders = new List<string>();
 
     static RegistryKey Hive(RegistryHive hive) { return RegistryKey.OpenBaseKey(hive, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32); }
-
-    /// <summary>Removes the machine key's tree so that a test starts from none, and returns what puts it back as it was.</summary>
-    static Action SetAside(string path)
-    {
-        var saved = new List<Tuple<string, string, object, RegistryValueKind>>();
-        using (var machine = Hive(RegistryHive.LocalMachine)) { Save(machine, path, saved); machine.DeleteSubKeyTree(path, false); }
-        return () =>
-        {
-            using (var machine = Hive(RegistryHive.LocalMachine))
-            {
-                machine.DeleteSubKeyTree(path, false);
-                foreach (var value in saved) using (var key = machine.CreateSubKey(value.Item1)) if (value.Item2 != null) key.SetValue(value.Item2, value.Item3, value.Item4);
-            }
-        };
-    }
-
-    static void Save(RegistryKey root, string path, List<Tuple<string, string, object, RegistryValueKind>> saved)
-    {
-        using (var key = root.OpenSubKey(path))
-        {
-            if (key == null) return;
-            saved.Add(Tuple.Create(path, (string)null, (object)null, RegistryValueKind.None));
-            foreach (string name in key.GetValueNames()) saved.Add(Tuple.Create(path, name, key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames), key.GetValueKind(name)));
-            foreach (string name in key.GetSubKeyNames()) Save(root, path + @"\" + name, saved);
-        }
-    }
+    static bool Exists(RegistryHive hive, string path) { using (var root = Hive(hive)) using (var key = root.OpenSubKey(path)) return key != null; }
 
     string NewFolder()
     {
@@ -49,8 +24,7 @@ public class LibraryTests : IDisposable
 
     public void Dispose()
     {
-        using (var machine = Hive(RegistryHive.LocalMachine)) machine.DeleteSubKeyTree(TestKey, false);
-        restorePolicies();
+        using (var machine = Hive(RegistryHive.LocalMachine)) { machine.DeleteSubKeyTree(TestKey, false); if (!hadPolicies) machine.DeleteSubKeyTree(@"SOFTWARE\Policies", false); }
         using (var users = Hive(RegistryHive.Users)) users.DeleteSubKeyTree(Sid, false);
         foreach (string folder in folders) Directory.Delete(folder, true);
     }

@@ -145,9 +145,11 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
       using (var key = root.OpenSubKey(path)) {
         // A missing key or value gives existed false, a null original and kind String. Values are
         // read without expanding environment names, so stored text compares as written.
-        bool existed = key != null && key.GetValueNames().Contains(name);
+        // Value names match ignoring case, as the registry's do.
+        string stored = key == null ? null : key.GetValueNames().FirstOrDefault(candidate => string.Equals(candidate, name, StringComparison.OrdinalIgnoreCase));
+        bool existed = stored != null;
         return new AppearanceValue { root = rootName, path = path, name = name,
-          existed = existed, original = existed ? Convert.ToString(key.GetValue(name, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames)) : null, originalKind = existed ? (int)key.GetValueKind(name) : (int)Microsoft.Win32.RegistryValueKind.String };
+          existed = existed, original = existed ? Convert.ToString(key.GetValue(stored, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames)) : null, originalKind = existed ? (int)key.GetValueKind(stored) : (int)Microsoft.Win32.RegistryValueKind.String };
       }
     }
   }

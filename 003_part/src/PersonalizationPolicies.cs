@@ -48,10 +48,13 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
             using (var owner = rootName == "HKU" ? hive.OpenSubKey(path.Split('\\')[0]) : null)
             using (var key = hive.OpenSubKey(path)) {
                 if (rootName == "HKU" && owner == null) throw new IOException("Perfil de usuario descarregado.");
-                bool existed = key != null && key.GetValueNames().Contains(name);
+                // Value names match ignoring case, as the registry's do.
+                string stored = key == null ? null : key.GetValueNames().FirstOrDefault(candidate =>
+                    string.Equals(candidate, name, StringComparison.OrdinalIgnoreCase));
+                bool existed = stored != null;
                 return new AppearanceValue { root = rootName, path = path, name = name, existed = existed,
-                    original = existed ? Convert.ToString(key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames)) : null,
-                    originalKind = existed ? (int)key.GetValueKind(name) : (int)RegistryValueKind.String };
+                    original = existed ? Convert.ToString(key.GetValue(stored, null, RegistryValueOptions.DoNotExpandEnvironmentNames)) : null,
+                    originalKind = existed ? (int)key.GetValueKind(stored) : (int)RegistryValueKind.String };
             }
         }
     }

@@ -149,6 +149,11 @@ public class LibraryTests : IDisposable
         Assert.False(registry.Read("HKLM", LockPath, "NoChangingLockScreen").existed);
         Assert.False(registry.Read("HKU", wallpaper, "Wallpaper").existed);
         Assert.Equal("0 0 0", registry.Read("HKU", Sid + @"\Control Panel\Colors", "Background").original);
+
+        // Without a managed image the user's own wallpaper, stored as "Wallpaper", is locked in place.
+        registry.Write(new AppearanceValue { root = "HKU", path = Sid + @"\Control Panel\Desktop", name = "Wallpaper", desired = image, kind = (int)RegistryValueKind.String }, false);
+        policies.Apply(true);
+        Assert.Equal(image, registry.Read("HKU", wallpaper, "Wallpaper").original);
     }
 
     [Fact]

@@ -48,7 +48,7 @@ public sealed class BrowserPolicies {
     if (policy.onlyDomains != null && policy.onlyDomains.Length > 100) throw new Exception("Modo prova acima de 100 sites.");
     foreach (string domain in policy.blockedDomains.Concat(policy.allowedDomains).Concat(policy.onlyDomains ?? new string[0])) {
       if (domain == null || domain.Length > 253 || !domain.Contains(".") || Regex.IsMatch(domain, @"^\d+(\.\d+){3}$")) throw new Exception("Dominio invalido.");
-      string[] labels = domain.Split('.'); if (!labels.All(label => Regex.IsMatch(label, "^[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?$"))) throw new Exception("Dominio invalido.");
+      string[] labels = domain.Split('.'); if (!labels.All(label => Regex.IsMatch(label, @"^[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?\z"))) throw new Exception("Dominio invalido.");
     }
     // Extension IDs must be 32 letters from a to p; one fixed ID is rejected even when it is well
     // formed.

@@ -50,7 +50,7 @@ public sealed class BrowserPolicies {
         foreach (string domain in policy.blockedDomains.Concat(policy.allowedDomains).Concat(policy.onlyDomains ?? new string[0])) {
             if (domain == null || domain.Length > 253 || !domain.Contains(".") ||
                 Regex.IsMatch(domain, @"^\d+(\.\d+){3}$") || !domain.Split('.').All(label =>
-                    Regex.IsMatch(label, "^[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?$")))
+                    Regex.IsMatch(label, @"^[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?\z")))
                 throw new Exception("Dominio invalido.");
         }
         // A null extension list passes; each ID must be exactly 32 letters from a to p, and one

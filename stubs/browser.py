@@ -9,7 +9,7 @@ Usage: python3 stubs/browser.py [requests.jsonl] [path/to/BrowserHost.exe]
 import os, struct, subprocess, sys
 
 root = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
-host = sys.argv[2] if len(sys.argv) > 2 else os.path.join(root, "002_part/bin/Debug/net48/BrowserHost.exe")
+host = sys.argv[2] if len(sys.argv) > 2 else os.path.join(root, "BrowserHost/bin/Debug/net48/BrowserHost.exe")
 lines = open(sys.argv[1], encoding="utf-8") if len(sys.argv) > 1 else sys.stdin
 process = subprocess.Popen(["mono", host], stdin=subprocess.PIPE, stdout=subprocess.PIPE)
 for line in lines:

@@ -12,15 +12,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using Microsoft.Win32;
 
 public sealed class BrowserPolicies {

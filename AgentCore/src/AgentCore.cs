@@ -123,8 +123,8 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
   /// Uses the 64-bit view on 64-bit Windows, so paths are not redirected. Any root name other than
   /// "HKLM" opens HKEY_USERS.
   /// </summary>
-  Microsoft.Win32.RegistryKey Open(string root) {
-    return Microsoft.Win32.RegistryKey.OpenBaseKey(root == "HKLM" ? Microsoft.Win32.RegistryHive.LocalMachine : Microsoft.Win32.RegistryHive.Users, Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
+  RegistryKey Open(string root) {
+    return RegistryKey.OpenBaseKey(root == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.Users, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
   }
   public string[] Users() {
     // Keeps only SID-shaped subkeys with the 5-21 or 12-1 prefix. Suffixed hives ending in
@@ -143,7 +143,7 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
         string stored = key == null ? null : key.GetValueNames().FirstOrDefault(candidate => string.Equals(candidate, name, StringComparison.OrdinalIgnoreCase));
         bool existed = stored != null;
         return new AppearanceValue { root = rootName, path = path, name = name,
-          existed = existed, original = existed ? Convert.ToString(key.GetValue(stored, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames)) : null, originalKind = existed ? (int)key.GetValueKind(stored) : (int)Microsoft.Win32.RegistryValueKind.String };
+          existed = existed, original = existed ? Convert.ToString(key.GetValue(stored, null, RegistryValueOptions.DoNotExpandEnvironmentNames)) : null, originalKind = existed ? (int)key.GetValueKind(stored) : (int)RegistryValueKind.String };
       }
     }
   }
@@ -154,7 +154,7 @@ public sealed class WindowsAppearanceRegistry : IAppearanceRegistry {
         // Restoring a value that did not exist deletes it and tolerates its absence. Otherwise a
         // DWord is written by parsing the text as an int, and any other kind is written as text.
         if (restore && !value.existed) key.DeleteValue(value.name, false);
-        else { var kind = restore ? value.originalKind : value.kind; string text = restore ? value.original : value.desired; key.SetValue(value.name, kind == (int)Microsoft.Win32.RegistryValueKind.DWord ? (object)int.Parse(text) : text, (Microsoft.Win32.RegistryValueKind)kind); }
+        else { var kind = restore ? value.originalKind : value.kind; string text = restore ? value.original : value.desired; key.SetValue(value.name, kind == (int)RegistryValueKind.DWord ? (object)int.Parse(text) : text, (RegistryValueKind)kind); }
       }
     }
   }
@@ -181,11 +181,11 @@ public sealed class PersonalizationPolicies {
   /// is saved before the registry is touched. Existing values of any kind other than String or
   /// DWord throw, since Write can rebuild only those two kinds from text.
   /// </summary>
-  void Set(List<AppearanceValue> entries, string root, string path, string name, string desired, Microsoft.Win32.RegistryValueKind kind) {
+  void Set(List<AppearanceValue> entries, string root, string path, string name, string desired, RegistryValueKind kind) {
     var owned = entries.Find(e => e.root == root && e.path == path && e.name == name); var current = registry.Read(root, path, name);
     bool alreadyOwned = owned != null && owned.desired == desired && owned.kind == (int)kind;
     if (owned == null) {
-      if (current.existed && current.originalKind != (int)Microsoft.Win32.RegistryValueKind.String && current.originalKind != (int)Microsoft.Win32.RegistryValueKind.DWord) throw new Exception("Tipo de politica existente nao suportado.");
+      if (current.existed && current.originalKind != (int)RegistryValueKind.String && current.originalKind != (int)RegistryValueKind.DWord) throw new Exception("Tipo de politica existente nao suportado.");
       owned = current; owned.desired = desired; owned.kind = (int)kind; entries.Add(owned); Save(entries);
     } else if (owned.desired != desired || owned.kind != (int)kind) { owned.desired = desired; owned.kind = (int)kind; Save(entries); }
     // Writes whenever the live value is absent or differs in text or kind. The callback fires only
@@ -205,17 +205,17 @@ public sealed class PersonalizationPolicies {
     reported.Clear();
     if (!enabled) { Restore(); return "disabled"; }
     var entries = Load(); bool deferred = false;
-    Set(entries, "HKLM", LockPath, "NoChangingLockScreen", "1", Microsoft.Win32.RegistryValueKind.DWord);
+    Set(entries, "HKLM", LockPath, "NoChangingLockScreen", "1", RegistryValueKind.DWord);
     bool hasManagedBackground = !string.IsNullOrWhiteSpace(managedBackground);
     if (hasManagedBackground) {
       // The managed image must be an absolute path to an existing file. Failures in the HKLM steps
       // propagate to the caller instead of being deferred.
       if (!Path.IsPathRooted(managedBackground) || !File.Exists(managedBackground)) throw new IOException("Imagem gerenciada indisponivel.");
-      Set(entries, "HKLM", LockPath, "LockScreenImage", managedBackground, Microsoft.Win32.RegistryValueKind.String);
+      Set(entries, "HKLM", LockPath, "LockScreenImage", managedBackground, RegistryValueKind.String);
     }
     foreach (string sid in registry.Users()) {
       try {
-        Set(entries, "HKU", sid + @"\" + DesktopPath, "NoChangingWallPaper", "1", Microsoft.Win32.RegistryValueKind.DWord);
+        Set(entries, "HKU", sid + @"\" + DesktopPath, "NoChangingWallPaper", "1", RegistryValueKind.DWord);
         string wallPath = sid + @"\" + WallpaperPath;
         var ownedWall = entries.Find(e => e.root == "HKU" && e.path == wallPath && e.name == "Wallpaper");
         var currentWall = registry.Read("HKU", wallPath, "Wallpaper");
@@ -226,15 +226,15 @@ public sealed class PersonalizationPolicies {
         // An empty choice, or a file missing after environment variables are expanded, skips that
         // user and marks the result partial.
         if (string.IsNullOrWhiteSpace(wall) || !File.Exists(Environment.ExpandEnvironmentVariables(wall))) { deferred = true; continue; }
-        Set(entries, "HKU", wallPath, "Wallpaper", wall, Microsoft.Win32.RegistryValueKind.String);
+        Set(entries, "HKU", wallPath, "Wallpaper", wall, RegistryValueKind.String);
         if (hasManagedBackground) {
           // With a managed image, style and tile are set to "0" in both the policy and the user
           // settings, and the desktop colour is set to white.
-          Set(entries, "HKU", wallPath, "WallpaperStyle", "0", Microsoft.Win32.RegistryValueKind.String);
-          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "Wallpaper", wall, Microsoft.Win32.RegistryValueKind.String);
-          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "WallpaperStyle", "0", Microsoft.Win32.RegistryValueKind.String);
-          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "TileWallpaper", "0", Microsoft.Win32.RegistryValueKind.String);
-          Set(entries, "HKU", sid + @"\Control Panel\Colors", "Background", "255 255 255", Microsoft.Win32.RegistryValueKind.String);
+          Set(entries, "HKU", wallPath, "WallpaperStyle", "0", RegistryValueKind.String);
+          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "Wallpaper", wall, RegistryValueKind.String);
+          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "WallpaperStyle", "0", RegistryValueKind.String);
+          Set(entries, "HKU", sid + @"\Control Panel\Desktop", "TileWallpaper", "0", RegistryValueKind.String);
+          Set(entries, "HKU", sid + @"\Control Panel\Colors", "Background", "255 255 255", RegistryValueKind.String);
         }
       } catch { deferred = true; }
     }

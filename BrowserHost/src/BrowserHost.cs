@@ -115,7 +115,7 @@ public static class BrowserHost
                 {
                     // A request with an unknown type or no type reaches here and is rejected.
                     if (!request.ContainsKey("type") || request["type"] != "policy") throw new Exception();
-                    var path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser", "policy.json");
+                    var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalbeliaBrowser", "policy.json");
                     responseText = File.ReadAllText(path);
                     // The size is checked only after the whole file is read. File contents are
                     // returned unparsed.

@@ -238,14 +238,12 @@ public sealed class PersonalizationPolicies {
         }
       } catch { deferred = true; }
     }
-    {
-      // An edition starting with "Core" always gives partial. A managed image also gives partial
-      // unless the edition starts with Enterprise, Education or IoTEnterprise.
-      string edition = registry.Read("HKLM", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "EditionID").original ?? "";
-      if (edition.StartsWith("Core", StringComparison.OrdinalIgnoreCase)) deferred = true;
-      if (hasManagedBackground && !edition.StartsWith("Enterprise", StringComparison.OrdinalIgnoreCase) && !edition.StartsWith("Education", StringComparison.OrdinalIgnoreCase) && !edition.StartsWith("IoTEnterprise", StringComparison.OrdinalIgnoreCase)) deferred = true;
-      return deferred ? "partial" : "configured-requires-logon";
-    }
+    // An edition starting with "Core" always gives partial. A managed image also gives partial
+    // unless the edition starts with Enterprise, Education or IoTEnterprise.
+    string edition = registry.Read("HKLM", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "EditionID").original ?? "";
+    if (edition.StartsWith("Core", StringComparison.OrdinalIgnoreCase)) deferred = true;
+    if (hasManagedBackground && !edition.StartsWith("Enterprise", StringComparison.OrdinalIgnoreCase) && !edition.StartsWith("Education", StringComparison.OrdinalIgnoreCase) && !edition.StartsWith("IoTEnterprise", StringComparison.OrdinalIgnoreCase)) deferred = true;
+    return deferred ? "partial" : "configured-requires-logon";
   }
   /// <summary>
   /// Puts back only values that still hold what was written; the others leave the journal unchanged
